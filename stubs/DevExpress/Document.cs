@@ -42,7 +42,6 @@ namespace DevExpress.XtraRichEdit.API.Native
             c.Kind = kind;
             c.Char = ch;
             c.Deleted = false;
-            c.Link = null;
             return c;
         }
 
