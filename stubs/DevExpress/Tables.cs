@@ -121,7 +121,7 @@ namespace DevExpress.XtraRichEdit.API.Native
             Properties = properties?.CloneNode(true) as W.TableRowProperties ?? new W.TableRowProperties();
         }
 
-        public Table Table { get; }
+        internal Table Table { get; }
         public List<TableCell> Cells { get; } = new List<TableCell>();
         public int Index => Table.Rows.IndexOf(this);
 
