@@ -325,17 +325,23 @@ namespace DevExpress.XtraRichEdit.API.Native
                     Target.AppendChild(new W.Run(c.WriteFormat(), c.Kind == Kind.Object ? c.Element.CloneNode(true) : c.Image.Write(part, i)));
                 else
                 {
-                    if(c.Kind == Kind.Begin)
-                        InCode.Push(true);
-                    else if(InCode.Count > 0)
-                        InCode.Pop();
-                    if(c.Kind == Kind.Separator)
-                        InCode.Push(false);
+                    FollowField(InCode, c.Kind);
                     Target.AppendChild(new W.Run(c.WriteFormat(), new W.FieldChar { FieldCharType = c.Kind == Kind.Begin ? W.FieldCharValues.Begin :
                         c.Kind == Kind.Separator ? W.FieldCharValues.Separate : W.FieldCharValues.End }));
                 }
             }
             return Blocks;
+        }
+
+        /// <summary>Keeps, for each field mark, whether each open field is in its code (true) or its result</summary>
+        static void FollowField(Stack<bool> InCode, Kind mark)
+        {
+            if(mark == Kind.Begin)
+                InCode.Push(true);
+            else if(InCode.Count > 0)
+                InCode.Pop();
+            if(mark == Kind.Separator)
+                InCode.Push(false);
         }
 
         /// <summary>The shown text a paragraph or table row at a time, with the size and weight of its first character</summary>
@@ -347,15 +353,8 @@ namespace DevExpress.XtraRichEdit.API.Native
 
             foreach(Character c in Cells.Where(c => !c.Deleted))
             {
-                if(c.Kind == Kind.Begin)
-                    InCode.Push(true);
-                else if(c.Kind == Kind.Separator || c.Kind == Kind.End)
-                {
-                    if(InCode.Count > 0)
-                        InCode.Pop();
-                    if(c.Kind == Kind.Separator)
-                        InCode.Push(false);
-                }
+                if(c.Kind == Kind.Begin || c.Kind == Kind.Separator || c.Kind == Kind.End)
+                    FollowField(InCode, c.Kind);
                 else if(c.Kind == Kind.Text && !InCode.Contains(true))
                 {
                     First = First ?? c;
