@@ -125,17 +125,18 @@ namespace DevExpress.XtraRichEdit.API.Native
         public List<TableCell> Cells { get; } = new List<TableCell>();
         public int Index => Table.Rows.IndexOf(this);
 
+        /// <summary>The row's height element, added when a setter first needs it</summary>
         W.TableRowHeight RowHeight => Properties.GetFirstChild<W.TableRowHeight>() ?? Properties.AppendChild(new W.TableRowHeight { Val = 0 });
 
         public HeightType HeightType
         {
-            get => (HeightType)Math.Max(0, Array.IndexOf(Rules, RowHeight.HeightType?.Value ?? W.HeightRuleValues.AtLeast));
+            get => (HeightType)Math.Max(0, Array.IndexOf(Rules, Properties.GetFirstChild<W.TableRowHeight>()?.HeightType?.Value ?? W.HeightRuleValues.AtLeast));
             set => RowHeight.HeightType = Rules[(int)value];
         }
 
         public float Height
         {
-            get => Table.Doc.Owner.FromTwips(RowHeight.Val?.Value ?? 0);
+            get => Table.Doc.Owner.FromTwips(Properties.GetFirstChild<W.TableRowHeight>()?.Val?.Value ?? 0);
             set => RowHeight.Val = (uint)Math.Round(Table.Doc.Owner.ToTwips(value));
         }
     }
