@@ -21,7 +21,7 @@ namespace RF_Map2.NET.Tests
         static readonly string Template = Path.Combine(Folder, "template.dotx");
         static readonly JObject Data = JObject.Parse(File.ReadAllText(Path.Combine(Folder, "data.json")));
 
-        class ReportField : IRFMapReportField
+        internal class ReportField : IRFMapReportField
         {
             public string Name { get; set; }
             public string Value { get; set; }
@@ -30,12 +30,12 @@ namespace RF_Map2.NET.Tests
 
         internal static string Temp(string Extension) => Path.Combine(Path.GetTempPath(), Guid.NewGuid() + Extension);
 
-        internal static string Generate(string TemplateFile = null)
+        internal static string Generate(string TemplateFile = null, ReportField[] Fields = null)
         {
             var Reporting = new RFMapReporting();
             Reporting.OpenDocument(TemplateFile ?? Template);
             string Report = Temp(".docx");
-            Assert.True(Reporting.GenerateReport(Data["Fields"].ToObject<ReportField[]>(), Report));
+            Assert.True(Reporting.GenerateReport(Fields ?? Data["Fields"].ToObject<ReportField[]>(), Report));
             return Report;
         }
 
@@ -139,6 +139,15 @@ namespace RF_Map2.NET.Tests
                 Assert.Equal("Within the public limits", Text(Compliance));
                 Assert.All(Compliance.Descendants<RunProperties>(), r => Assert.Equal("FFFFFF", r.Color.Val.Value));
                 Assert.DoesNotContain("CALC.COMPLIANCE.START", Compliance.InnerText);
+            }
+
+            ReportField[] Fields = Data["Fields"].ToObject<ReportField[]>();
+            Fields.Last().Value = "Action=Style|ForeColor:0,0,255";
+            using(WordprocessingDocument Word = WordprocessingDocument.Open(Generate(null, Fields), false))
+            {
+                TableCell Compliance = Word.MainDocumentPart.Document.Body.Elements<Table>().Last().Descendants<TableCell>().Last();
+                Assert.Null(Compliance.TableCellProperties?.Shading);
+                Assert.Equal("Within the public limits", Text(Compliance));
             }
         }
 

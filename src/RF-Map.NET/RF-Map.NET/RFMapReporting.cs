@@ -372,7 +372,9 @@ namespace RF_Map2.NET
                         }
 
                         Properties.ForeColor = System.Drawing.Color.White;
-                        SetCharacterProperties(cell.Range, Properties);
+
+                        if(cell != null)
+                            SetCharacterProperties(cell.Range, Properties);
                         break;
                     default:
                         throw new InvalidEnumArgumentException("Unrecognized FieldAction value.");
