@@ -418,7 +418,7 @@ namespace RF_Map2.NET
                 
                 if(IsMergefield(FieldCode))
                 {
-                    string FieldName = ExtractFieldCode(FieldCode);
+                    string FieldName = ExtractFieldName(FieldCode);
                     DocumentRange range = field.ResultRange;
                     
                     if(ReportData.ContainsKey(FieldName))
@@ -516,7 +516,7 @@ namespace RF_Map2.NET
             
             if(IsMergefield(FieldCode))
             {
-                string FieldName = ExtractFieldCode(FieldCode);
+                string FieldName = ExtractFieldName(FieldCode);
                 ReportFields.Add(FieldName);
             }
         }
@@ -566,14 +566,14 @@ namespace RF_Map2.NET
             return PropertyLines;
         }
 
-        private bool IsMergefield(string FieldName)
+        private bool IsMergefield(string FieldCode)
         { 
-            return (FieldName.ToUpper().Contains("MERGEFIELD")); 
+            return (FieldCode.ToUpper().Contains("MERGEFIELD")); 
         }
 
-        private string ExtractFieldCode(string FieldText)
+        private string ExtractFieldName(string FieldCode)
         { 
-            return FieldText.Replace("MERGEFIELD", "").Replace(@"\* MERGEFORMAT", "").Trim().ToUpper();
+            return FieldCode.Replace("MERGEFIELD", "").Replace(@"\* MERGEFORMAT", "").Trim().ToUpper();
         }
 
         /// <summary>
@@ -771,12 +771,12 @@ namespace RF_Map2.NET
 
         private static string GetHMACSHA256(string Key, string Text)
         {
-            byte[] KeyByte = Encoding.UTF8.GetBytes(Text);
+            byte[] TextBytes = Encoding.UTF8.GetBytes(Text);
             byte[] result;
 
             using(HMACSHA256 HMACSHA256 = new HMACSHA256(Encoding.UTF8.GetBytes(Key)))
             {
-                result = HMACSHA256.ComputeHash(KeyByte);
+                result = HMACSHA256.ComputeHash(TextBytes);
             }
 
             return BitConverter.ToString(result).Replace("-", "").ToLower();
