@@ -108,8 +108,7 @@ namespace RF_Map2.NET
         {
             var doc = FieldRange.BeginUpdateDocument();
             RFMapCharacterProperties Properties = GetCharacterProperties(FieldRange);
-            string InsertText = Text;
-            DocumentRange range = doc.InsertText(FieldRange.Start, InsertText);
+            DocumentRange range = doc.InsertText(FieldRange.Start, Text);
             SetCharacterProperties(range, Properties);
             FieldRange.EndUpdateDocument(doc);
 
@@ -553,7 +552,7 @@ namespace RF_Map2.NET
         /// <returns></returns>
         public string[] GetDocumentCustomProperties()
         {
-            Dictionary<string, string> CustomProperties = new Dictionary<string, string>(); ;
+            Dictionary<string, string> CustomProperties = new Dictionary<string, string>();
 
             foreach(string PropertyName in richServer.Document.CustomProperties.Names)
                 CustomProperties.Add(PropertyName, richServer.Document.CustomProperties[PropertyName].ToString());
@@ -809,16 +808,15 @@ namespace RF_Map2.NET
                 DateTimeOffset UnixDate = new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
                 TimeSpan Elapsed = CurrentDate - UnixDate;
                 
-                long TimeStampStep1 = (long)(Elapsed.TotalMilliseconds);
-                string TimeStamp = TimeStampStep1.ToString();
+                string TimeStamp = ((long)Elapsed.TotalMilliseconds).ToString();
 
-                string StringToSignStep2 = APIKey + TimeStamp;
-                string SignatureStep3 = GetHMACSHA256(APISecret, StringToSignStep2);
+                string StringToSign = APIKey + TimeStamp;
+                string Signature = GetHMACSHA256(APISecret, StringToSign);
 
                 HttpRequestMessage Request = new HttpRequestMessage(httpMethod, URL);
                 Request.Headers.Add("X-API-KEY", APIKey);
                 Request.Headers.Add("X-TIMESTAMP", TimeStamp);
-                Request.Headers.Add("X-SIGN", SignatureStep3);
+                Request.Headers.Add("X-SIGN", Signature);
 
                 Request.Content = content;
 
